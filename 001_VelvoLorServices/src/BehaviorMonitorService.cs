@@ -1,0 +1,100 @@
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+
+namespace VelvoLor.Services;
+
+/// <summary>Scans new unsigned processes launched from Temp/Downloads.</summary>
+public sealed class BehaviorMonitorService : IDisposable
+{
+    private readonly ScanCoordinator _scanner;
+    private readonly AppSettings _settings;
+    private Timer? _timer;
+    /// <summary>
+    /// Touched only from the timer callback after Start, so each process ID is examined once.
+    /// </summary>
+    private readonly HashSet<int> _seenProcessIds = new();
+
+    public BehaviorMonitorService(ScanCoordinator scanner, AppSettings settings)
+    {
+        _scanner = scanner;
+        _settings = settings;
+    }
+
+    public void Start()
+    {
+        // Restarting disposes the old timer so two ticks never share the set.
+        Stop();
+        _seenProcessIds.Clear();
+        // Processes already running at start are marked seen and never scanned here.
+        SnapshotProcesses();
+        _timer = new Timer(_ => Tick(), null, TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(20));
+    }
+
+    public void Stop()
+    {
+        _timer?.Dispose();
+        _timer = null;
+    }
+
+    private void SnapshotProcesses()
+    {
+        foreach (var proc in Process.GetProcesses())
+        {
+            using (proc)
+            {
+                _seenProcessIds.Add(proc.Id);
+            }
+        }
+    }
+
+    private void Tick()
+    {
+        if (!_settings.RealTimeProtection || !_settings.BehaviorMonitoring)
+            return;
+
+        foreach (var proc in Process.GetProcesses())
+        {
+            using (proc)
+            {
+                // Add returns false for a known ID; a reused ID of a new process is also skipped.
+                if (!_seenProcessIds.Add(proc.Id))
+                    continue;
+
+                string? path = null;
+                // Reading MainModule throws for protected or exited processes, which are skipped.
+                try { path = proc.MainModule?.FileName; }
+                catch { continue; }
+
+                if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+                    continue;
+
+                // Lowercasing makes the folder match case-insensitive, e.g.
+                // "C:\Users\A\Downloads\x.exe".
+                var lower = path.ToLowerInvariant();
+                if (!lower.Contains("\\temp\\") && !lower.Contains("\\downloads\\")
+                    && !lower.Contains("\\appdata\\local\\temp\\"))
+                    continue;
+
+                if (IsSigned(path))
+                    continue;
+
+                // Fire-and-forget; the tick does not wait for or observe the scan.
+                _ = _scanner.ScanSingleFileAsync(path, queueAlert: true);
+            }
+        }
+    }
+
+    private static bool IsSigned(string path)
+    {
+        try
+        {
+            var cert = X509Certificate.CreateFromSignedFile(path);
+            // Any certificate with a subject counts as signed; the chain is not validated here.
+            return !string.IsNullOrWhiteSpace(cert?.Subject);
+        }
+        catch { return false; }
+    }
+
+    public void Dispose() => Stop();
+}

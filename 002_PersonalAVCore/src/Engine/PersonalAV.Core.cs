@@ -1,0 +1,90 @@
+using PersonalAV.Core.Behavior;
+using PersonalAV.Core.Cloud;
+using PersonalAV.Core.Models;
+using PersonalAV.Core.Providers;
+using PersonalAV.Core.Scanning;
+
+namespace PersonalAV.Core.Engine;
+
+public sealed class PersonalAvEngine : IDisposable
+{
+    private readonly ClamScanner _clam = new();
+    private readonly BehaviorMonitor _behavior = new();
+    private readonly CloudDispatcher _dispatcher;
+
+    public PersonalAvEngine(IReadOnlyDictionary<string, string>? apiKeys = null, bool startDispatcher = true)
+    {
+        _dispatcher = new CloudDispatcher(
+            CloudProviderFactory.Build(apiKeys ?? new Dictionary<string, string>()),
+            startDispatcher);
+    }
+
+    public ClamScanner Clam => _clam;
+    public BehaviorMonitor Behavior => _behavior;
+    public CloudDispatcher Dispatcher => _dispatcher;
+
+    public ScanDecision ScanFile(string path, bool forceCloud = false)
+    {
+        var fullPath = Path.GetFullPath(path);
+        var local = _clam.ScanFile(fullPath);
+
+        // A local malicious verdict is final: no hash is computed and nothing is sent to the
+        // cloud.
+        if (local.Verdict == Verdict.Malicious)
+            return new ScanDecision(fullPath, local, null, "", "quarantine");
+
+        // forceCloud sends even a locally clean file for a cloud check; Unknown, Error and
+        // Suspicious always go.
+        if (forceCloud || local.Verdict is Verdict.Unknown or Verdict.Error or Verdict.Suspicious)
+        {
+            var sha = CloudDispatcher.HashFile(fullPath);
+            // Ignorable hashes are allowed without submission, so they never use up cloud queries.
+            if (CloudDispatcher.IsIgnorableHash(sha))
+                return new ScanDecision(fullPath, local, null, "", "allow");
+
+            _dispatcher.Submit(new CloudCheckRequest(IndicatorType.FileHash, sha, FilePath: fullPath, DisplayName: sha));
+            // The cloud verdict arrives later through the dispatcher; callers must treat
+            // pending_cloud as undecided, not as allowed.
+            return new ScanDecision(fullPath, local, Verdict.Unknown, "Cloud checks queued", "pending_cloud");
+        }
+
+        return new ScanDecision(fullPath, local, null, "", "allow");
+    }
+
+    public void HandleBehavior(BehaviorEvent evt)
+    {
+        // When the file exists, its related IPs, URLs and domains travel with the file submission
+        // instead of being sent on their own.
+        if (!string.IsNullOrWhiteSpace(evt.FilePath) && File.Exists(evt.FilePath))
+        {
+            var local = _clam.ScanFile(evt.FilePath);
+            // A file already caught locally needs no behaviour-driven cloud check.
+            if (local.Verdict == Verdict.Malicious)
+                return;
+
+            _dispatcher.SubmitFileForBehavior(
+                evt.FilePath,
+                evt.Rule,
+                evt.RelatedIps,
+                evt.RelatedUrls,
+                evt.RelatedDomains);
+            return;
+        }
+
+        SubmitIfEligible(IndicatorType.Ip, evt.RelatedIps, evt.Rule);
+        SubmitIfEligible(IndicatorType.Url, evt.RelatedUrls, evt.Rule);
+        SubmitIfEligible(IndicatorType.Domain, evt.RelatedDomains, evt.Rule);
+    }
+
+    private void SubmitIfEligible(IndicatorType type, IReadOnlyList<string>? values, BehaviorRule rule)
+    {
+        // Indicators are dropped when no provider accepts this type for the rule, avoiding queued
+        // requests nobody can answer.
+        if (values is null || CloudRegistry.EligibleCloudProviders(type, rule, false, false).Count == 0)
+            return;
+        foreach (var value in values)
+            _dispatcher.Submit(new CloudCheckRequest(type, value, Rule: rule));
+    }
+
+    public void Dispose() => _dispatcher.Dispose();
+}
