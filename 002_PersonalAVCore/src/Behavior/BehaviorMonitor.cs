@@ -49,10 +49,10 @@ public sealed class BehaviorMonitor
     {
         var now = Now();
         var key = $"enum:{processId}";
-        // Counted before recording, so the current open is excluded. 101 earlier opens in the
-        // window give 101 > 100, which fires.
-        var count = CountInWindow(key, 30.0, now);
+        // Recorded before counting, so the current open is included: the 101st open in the window
+        // gives 101 > 100, which fires.
         Record(key, now);
+        var count = CountInWindow(key, 30.0, now);
         if (count > 100)
         {
             return new BehaviorEvent(BehaviorRule.MassFileEnumeration, processName, processId, filePath, null, null, null,

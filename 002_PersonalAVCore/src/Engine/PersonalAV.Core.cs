@@ -1,5 +1,6 @@
 using PersonalAV.Core.Behavior;
 using PersonalAV.Core.Cloud;
+using PersonalAV.Core.Config;
 using PersonalAV.Core.Models;
 using PersonalAV.Core.Providers;
 using PersonalAV.Core.Scanning;
@@ -11,12 +12,18 @@ public sealed class PersonalAvEngine : IDisposable
     private readonly ClamScanner _clam = new();
     private readonly BehaviorMonitor _behavior = new();
     private readonly CloudDispatcher _dispatcher;
+    private readonly IReadOnlySet<string>? _trustlist;
 
-    public PersonalAvEngine(IReadOnlyDictionary<string, string>? apiKeys = null, bool startDispatcher = true)
+    public PersonalAvEngine(
+        IReadOnlyDictionary<string, string>? apiKeys = null,
+        bool startDispatcher = true,
+        bool applyCuredTrustlists = false)
     {
         _dispatcher = new CloudDispatcher(
             CloudProviderFactory.Build(apiKeys ?? new Dictionary<string, string>()),
             startDispatcher);
+        // The trustlist is read once, when the engine is created with it applied.
+        _trustlist = applyCuredTrustlists ? TrustlistStore.Load() : null;
     }
 
     public ClamScanner Clam => _clam;
@@ -26,6 +33,10 @@ public sealed class PersonalAvEngine : IDisposable
     public ScanDecision ScanFile(string path, bool forceCloud = false)
     {
         var fullPath = Path.GetFullPath(path);
+        // A trustlisted file is allowed as it is: no clamscan and no cloud check.
+        if (_trustlist is not null && _trustlist.Contains(CloudDispatcher.HashFile(fullPath)))
+            return new ScanDecision(fullPath, new LocalScanResult(fullPath, Verdict.Trusted, null, "Trustlisted"), null, "", "allow");
+
         var local = _clam.ScanFile(fullPath);
 
         // A local malicious verdict is final: no hash is computed and nothing is sent to the
@@ -42,7 +53,7 @@ public sealed class PersonalAvEngine : IDisposable
             if (CloudDispatcher.IsIgnorableHash(sha))
                 return new ScanDecision(fullPath, local, null, "", "allow");
 
-            _dispatcher.Submit(new CloudCheckRequest(IndicatorType.FileHash, sha, FilePath: fullPath, DisplayName: sha));
+            _dispatcher.Submit(new CloudCheckRequest(IndicatorType.FileHash, sha, FilePath: fullPath, Sha256: sha));
             // The cloud verdict arrives later through the dispatcher; callers must treat
             // pending_cloud as undecided, not as allowed.
             return new ScanDecision(fullPath, local, Verdict.Unknown, "Cloud checks queued", "pending_cloud");
@@ -83,7 +94,7 @@ public sealed class PersonalAvEngine : IDisposable
         if (values is null || CloudRegistry.EligibleCloudProviders(type, rule, false, false).Count == 0)
             return;
         foreach (var value in values)
-            _dispatcher.Submit(new CloudCheckRequest(type, value, Rule: rule));
+            _dispatcher.Submit(new CloudCheckRequest(type, value, BehaviorRule: rule));
     }
 
     public void Dispose() => _dispatcher.Dispose();

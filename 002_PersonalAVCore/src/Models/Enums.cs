@@ -11,6 +11,7 @@ public enum Verdict
     Unknown,
     Skipped,
     Error,
+    Trusted,
 }
 
 public enum IndicatorType
