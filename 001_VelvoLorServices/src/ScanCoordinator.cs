@@ -116,7 +116,11 @@ public sealed class ScanCoordinator : IDisposable
         }
     }
 
-    public async Task<bool> ScanSingleFileAsync(string path, bool quiet = false, CancellationToken ct = default)
+    public async Task<bool> ScanSingleFileAsync(
+        string path,
+        bool quiet = false,
+        CancellationToken ct = default,
+        bool queueAlert = false)
     {
         if (!File.Exists(path) || !ShouldScanFile(path))
             return false;
@@ -131,6 +135,9 @@ public sealed class ScanCoordinator : IDisposable
         if (decision.Local.Verdict == Verdict.Malicious || decision.Action == "quarantine")
         {
             await HandleThreatAsync(path, decision.Local.Detail, "Real-time");
+            // A scan that queues an alert also shows a threat notification naming the file.
+            if (queueAlert)
+                _notify.Show("Threat detected", $"{path}: {decision.Local.Detail}", isThreat: true);
             return true;
         }
 
@@ -190,7 +197,7 @@ public sealed class ScanCoordinator : IDisposable
 
         // Hashes the dispatcher marks as ignorable never raise a detection, even when a provider
         // calls them malicious.
-        if (result.IndicatorType == IndicatorType.Sha256 && CloudDispatcher.IsIgnorableHash(result.Value))
+        if (result.IndicatorType == IndicatorType.FileHash && CloudDispatcher.IsIgnorableHash(result.Value))
             return;
 
         try
@@ -202,7 +209,7 @@ public sealed class ScanCoordinator : IDisposable
                 try
                 {
                     string? path = null;
-                    if (result.IndicatorType == IndicatorType.Sha256)
+                    if (result.IndicatorType == IndicatorType.FileHash)
                         _hashToPath.TryGetValue(result.Value, out path);
 
                     if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
@@ -276,7 +283,7 @@ public sealed class ScanCoordinator : IDisposable
         }
         catch (Exception ex)
         {
-            _notify.Show("Quarantine failed", ex.Message, isError: true);
+            _notify.Show("Quarantine failed", ex.Message, isThreat: true);
             return Task.FromResult(0);
         }
     }

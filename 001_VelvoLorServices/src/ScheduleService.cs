@@ -58,7 +58,7 @@ public sealed class ScheduleService : IDisposable
             _settings.Save();
         }
 
-        _notify.Show(ok ? "Definitions updated" : "Definition update failed", message, isError: !ok);
+        _notify.Show(ok ? "Definitions updated" : "Definition update failed", message, isThreat: !ok);
     }
 
     private async Task MaybeRunScheduledScanAsync(DateTime now)

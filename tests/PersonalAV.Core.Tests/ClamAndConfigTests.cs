@@ -28,7 +28,7 @@ public sealed class ClamAndConfigTests
         Assert.Contains("mirror", message);
 
         var mirror = env.WriteFile("mirror/daily.cvd", "definitions");
-        Environment.SetEnvironmentVariable("FRESHCLAM_MIRROR", Path.GetDirectoryName(mirror));
+        env.Set("FRESHCLAM_MIRROR", Path.GetDirectoryName(mirror));
         Assert.True((await ClamDatabaseInfo.UpdateDefinitionsAsync()).Ok);
 
         var after = ClamDatabaseInfo.GetStatus();

@@ -1,6 +1,6 @@
 namespace PersonalAV.Core.Tests;
 
-/// <summary>Tests that change PATH, HOME or FRESHCLAM_MIRROR: one at a time, never beside the others.</summary>
+/// <summary>Tests that change environment variables: one at a time, never beside the others.</summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class EnvironmentCollection
 {
@@ -9,23 +9,29 @@ public sealed class EnvironmentCollection
 
 /// <summary>
 /// Puts a folder first on PATH (stubs/clamav by default) and HOME in a temp folder for one test,
-/// and restores both afterwards.
+/// with any other variable a test sets, and restores them all afterwards.
 /// </summary>
 public sealed class TestEnv : IDisposable
 {
-    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
-    private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
+    private readonly Dictionary<string, string?> _saved = new();
 
     public TestEnv(string? firstOnPath = null, bool keepPath = true)
     {
         var first = firstOnPath ?? Path.Combine(RepoRoot, "stubs", "clamav");
-        Environment.SetEnvironmentVariable("PATH", keepPath ? first + Path.PathSeparator + _path : first);
-        Environment.SetEnvironmentVariable("HOME", Home);
+        Set("PATH", keepPath ? first + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH") : first);
+        Set("HOME", Home);
     }
 
     public static string RepoRoot { get; } = FindRepoRoot();
 
     public string Home { get; } = Directory.CreateTempSubdirectory("pav-home").FullName;
+
+    /// <summary>Sets an environment variable until Dispose puts the old value back.</summary>
+    public void Set(string name, string? value)
+    {
+        _saved.TryAdd(name, Environment.GetEnvironmentVariable(name));
+        Environment.SetEnvironmentVariable(name, value);
+    }
 
     /// <summary>A file in the temp HOME with the given text.</summary>
     public string WriteFile(string name, string text)
@@ -38,9 +44,8 @@ public sealed class TestEnv : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("PATH", _path);
-        Environment.SetEnvironmentVariable("HOME", _home);
-        Environment.SetEnvironmentVariable("FRESHCLAM_MIRROR", null);
+        foreach (var (name, value) in _saved)
+            Environment.SetEnvironmentVariable(name, value);
         Directory.Delete(Home, recursive: true);
     }
 
