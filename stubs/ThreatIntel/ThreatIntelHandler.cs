@@ -152,7 +152,7 @@ public sealed class ThreatIntelHandler : HttpMessageHandler
     {
         var value = Uri.UnescapeDataString(string.Join('/', segments[2..]));
         if (Find(segments[1], value) is not { } found)
-            return Answer(HttpStatusCode.NotFound, new { error = new { code = 404003, messages = new[] { "The hash was not found" } } });
+            return Answer(HttpStatusCode.NotFound, new { error = new { code = 404003, messages = new[] { "Not found" } } });
         if (segments[1] != "hash")
             return Answer(HttpStatusCode.OK, new { lookup_results = new { detected_by = found.Verdict switch { "malicious" => 5, "suspicious" => 1, _ => 0 } } });
         var (result, detected) = found.Verdict switch { "malicious" => (1, 28), "suspicious" => (2, 3), _ => (0, 0) };

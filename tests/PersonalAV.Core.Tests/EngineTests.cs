@@ -67,7 +67,7 @@ public sealed class EngineTests
     [Fact]
     public void ScanFile_WithoutClamscanIsSkipped()
     {
-        using var env = new TestEnv(Directory.CreateTempSubdirectory("pav-nopath").FullName, keepPath: false);
+        using var env = new TestEnv(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), keepPath: false);
         using var engine = new PersonalAvEngine(startDispatcher: false);
 
         var decision = engine.ScanFile(env.WriteFile("a.txt", "text"));

@@ -33,8 +33,10 @@ public sealed class PersonalAvEngine : IDisposable
     public ScanDecision ScanFile(string path, bool forceCloud = false)
     {
         var fullPath = Path.GetFullPath(path);
-        // A trustlisted file is allowed as it is: no clamscan and no cloud check.
-        if (_trustlist is not null && _trustlist.Contains(CloudDispatcher.HashFile(fullPath)))
+        // With the trustlist applied, the hash is taken first: a listed file is allowed as it is,
+        // with no clamscan and no cloud check.
+        var trustSha = _trustlist is null ? null : CloudDispatcher.HashFile(fullPath);
+        if (trustSha is not null && _trustlist!.Contains(trustSha))
             return new ScanDecision(fullPath, new LocalScanResult(fullPath, Verdict.Trusted, null, "Trustlisted"), null, "", "allow");
 
         var local = _clam.ScanFile(fullPath);
@@ -48,7 +50,7 @@ public sealed class PersonalAvEngine : IDisposable
         // Suspicious always go.
         if (forceCloud || local.Verdict is Verdict.Unknown or Verdict.Error or Verdict.Suspicious)
         {
-            var sha = CloudDispatcher.HashFile(fullPath);
+            var sha = trustSha ?? CloudDispatcher.HashFile(fullPath);
             // Ignorable hashes are allowed without submission, so they never use up cloud queries.
             if (CloudDispatcher.IsIgnorableHash(sha))
                 return new ScanDecision(fullPath, local, null, "", "allow");
