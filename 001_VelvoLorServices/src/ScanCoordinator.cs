@@ -135,9 +135,10 @@ public sealed class ScanCoordinator : IDisposable
         if (decision.Local.Verdict == Verdict.Malicious || decision.Action == "quarantine")
         {
             await HandleThreatAsync(path, decision.Local.Detail, "Real-time");
-            // A scan that queues an alert also shows a threat notification naming the file.
+            // A scan that queues an alert also shows a threat notification: clamscan's line, which
+            // names the file.
             if (queueAlert)
-                _notify.Show("Threat detected", $"{path}: {decision.Local.Detail}", isThreat: true);
+                _notify.Show("Threat detected", decision.Local.Detail, isThreat: true);
             return true;
         }
 

@@ -122,6 +122,22 @@ public sealed class CloudTests
     }
 
     [Fact]
+    public async Task TheBackgroundWorkerDeliversAVerdictAndDisposeReturns()
+    {
+        var dispatcher = new CloudDispatcher(
+            CloudProviderFactory.Build(AllKeys, new HttpClient(new ThreatIntelHandler())));
+        var delivered = new TaskCompletionSource<CloudCheckResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        dispatcher.CheckCompleted += r => { if (r.ProviderId == "virustotal") delivered.TrySetResult(r); };
+
+        dispatcher.Submit(new CloudCheckRequest(IndicatorType.FileHash, MaliciousHash));
+
+        var result = await delivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((Verdict.Malicious, MaliciousHash), (result.Verdict, result.Value));
+        // The worker is stopped while it waits between passes.
+        Assert.Null(Record.Exception(dispatcher.Dispose));
+    }
+
+    [Fact]
     public async Task ThePerMinuteWindowHoldsARequestBackUntilItFrees()
     {
         using var dispatcher = Dispatcher(new Dictionary<string, string?> { ["virustotal"] = "k" });
