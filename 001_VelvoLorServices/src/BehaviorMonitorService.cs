@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -11,9 +12,10 @@ public sealed class BehaviorMonitorService : IDisposable
     private readonly AppSettings _settings;
     private Timer? _timer;
     /// <summary>
-    /// Touched only from the timer callback after Start, so each process ID is examined once.
+    /// Each process ID is examined once. A concurrent set, as a tick can overlap the next tick or
+    /// a restart.
     /// </summary>
-    private readonly HashSet<int> _seenProcessIds = new();
+    private readonly ConcurrentDictionary<int, byte> _seenProcessIds = new();
 
     public BehaviorMonitorService(ScanCoordinator scanner, AppSettings settings)
     {
@@ -23,7 +25,7 @@ public sealed class BehaviorMonitorService : IDisposable
 
     public void Start()
     {
-        // Restarting disposes the old timer so two ticks never share the set.
+        // Restarting disposes the old timer; a tick already running still finishes on the set.
         Stop();
         _seenProcessIds.Clear();
         // Processes already running at start are marked seen and never scanned here.
@@ -43,7 +45,7 @@ public sealed class BehaviorMonitorService : IDisposable
         {
             using (proc)
             {
-                _seenProcessIds.Add(proc.Id);
+                _seenProcessIds.TryAdd(proc.Id, 0);
             }
         }
     }
@@ -57,8 +59,8 @@ public sealed class BehaviorMonitorService : IDisposable
         {
             using (proc)
             {
-                // Add returns false for a known ID; a reused ID of a new process is also skipped.
-                if (!_seenProcessIds.Add(proc.Id))
+                // TryAdd returns false for a known ID; a reused ID of a new process is also skipped.
+                if (!_seenProcessIds.TryAdd(proc.Id, 0))
                     continue;
 
                 string? path = null;
@@ -90,8 +92,10 @@ public sealed class BehaviorMonitorService : IDisposable
         try
         {
             var cert = X509Certificate.CreateFromSignedFile(path);
-            // Any certificate with a subject counts as signed; the chain is not validated here.
-            return !string.IsNullOrWhiteSpace(cert?.Subject);
+            // Signed means a certificate whose chain validates to a trusted root, so a self-signed,
+            // expired or otherwise invalid certificate counts as unsigned.
+            using var cert2 = new X509Certificate2(cert);
+            return !string.IsNullOrWhiteSpace(cert?.Subject) && cert2.Verify();
         }
         catch { return false; }
     }

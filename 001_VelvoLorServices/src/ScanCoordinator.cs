@@ -372,9 +372,8 @@ public sealed class ScanCoordinator : IDisposable
                     continue;
 
                 var ext = Path.GetExtension(file);
-                // Any extension of up to five characters, including none, also passes, so the list
-                // only matters for longer extensions.
-                if (extensions.Contains(ext) || ext.Length <= 5)
+                // Only files with a listed extension are scanned.
+                if (extensions.Contains(ext))
                     yield return file;
             }
         }

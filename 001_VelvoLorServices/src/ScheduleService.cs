@@ -79,7 +79,11 @@ public sealed class ScheduleService : IDisposable
             _settings.LastQuickScan = DateTime.Now.ToString("g");
             _settings.Save();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // A failed scan is shown; the day stays marked, so it is not retried until tomorrow.
+            _notify.Show("Scheduled scan failed", ex.Message, isThreat: true);
+        }
     }
 
     public void Dispose() => _timer?.Dispose();

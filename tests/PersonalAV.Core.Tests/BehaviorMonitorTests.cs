@@ -35,6 +35,22 @@ public sealed class BehaviorMonitorTests
         Assert.Equal(11, evt.RelatedIps!.Count);
     }
 
+    [Fact]
+    public async Task EgressBurstReportsOnlyTheAddressesOfTheLast60Seconds()
+    {
+        var monitor = new BehaviorMonitor();
+        for (var i = 1; i <= 5; i++)
+            monitor.EvaluateEgressBurst(5, "beacon", $"198.51.100.{i}");
+        await Task.Delay(TimeSpan.FromSeconds(61));
+
+        for (var i = 1; i <= 10; i++)
+            Assert.Null(monitor.EvaluateEgressBurst(5, "beacon", $"203.0.113.{i}"));
+        var evt = monitor.EvaluateEgressBurst(5, "beacon", "203.0.113.11");
+
+        Assert.Equal(11, evt!.RelatedIps!.Count);
+        Assert.DoesNotContain(evt.RelatedIps, ip => ip.StartsWith("198.51.100."));
+    }
+
     [Theory]
     [InlineData(@"C:\Users\A\Downloads\setup.exe", false, true)]
     [InlineData(@"C:\Users\A\AppData\Local\x.exe", false, true)]

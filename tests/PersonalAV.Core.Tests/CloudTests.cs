@@ -138,6 +138,26 @@ public sealed class CloudTests
     }
 
     [Fact]
+    public async Task ChecksCutShortByCancellationAreNotReportedAndStayQueued()
+    {
+        using var cts = new CancellationTokenSource();
+        using var dispatcher = new CloudDispatcher(CloudProviderFactory.Build(
+            new Dictionary<string, string?> { ["urlhaus"] = "k" }, new HttpClient(new CancelOnSend(cts))), startBackgroundWorker: false);
+        dispatcher.Submit(new CloudCheckRequest(IndicatorType.Url, MalwareUrl));
+        dispatcher.Submit(new CloudCheckRequest(IndicatorType.Url, "http://unknown.test/"));
+        var cut = new List<CloudCheckResult>();
+        dispatcher.CheckCompleted += cut.Add;
+
+        // The first call is cancelled in flight, the second while it waits.
+        await dispatcher.DrainOnceAsync(cts.Token);
+        dispatcher.CheckCompleted -= cut.Add;
+
+        Assert.DoesNotContain(cut, r => r.ProviderId == "urlhaus");
+        Assert.Equal([Verdict.Malicious, Verdict.Unknown],
+            (await DrainAsync(dispatcher, "urlhaus")).Select(r => r.Verdict).Order());
+    }
+
+    [Fact]
     public async Task ThePerMinuteWindowHoldsARequestBackUntilItFrees()
     {
         using var dispatcher = Dispatcher(new Dictionary<string, string?> { ["virustotal"] = "k" });
@@ -194,6 +214,17 @@ public sealed class CloudTests
         var path = Path.GetTempFileName();
         File.WriteAllText(path, json);
         return path;
+    }
+
+    /// <summary>Cancels a pass's token as its request goes out, as Dispose does during a call.</summary>
+    private sealed class CancelOnSend(CancellationTokenSource cts) : DelegatingHandler(new ThreatIntelHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            cts.Cancel();
+            cancellationToken.ThrowIfCancellationRequested();
+            return base.SendAsync(request, cancellationToken);
+        }
     }
 
     /// <summary>One pass of the dispatcher; the results it raised, or those of one provider.</summary>

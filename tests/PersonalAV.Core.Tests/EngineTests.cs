@@ -76,6 +76,25 @@ public sealed class EngineTests
         Assert.Equal(Verdict.Skipped, decision.Local.Verdict);
     }
 
+    [Fact]
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public async Task ScanFile_ReturnsWhenClamscanWritesMoreWarningsThanAPipeHolds()
+    {
+        var dir = Directory.CreateTempSubdirectory("pav-noisy").FullName;
+        var clamscan = Path.Combine(dir, "clamscan");
+        File.WriteAllText(clamscan, "#!/bin/sh\nyes 'LibClamAV Warning: the database is old' | head -n 4000 >&2\n"
+            + $"exec '{Path.Combine(TestEnv.RepoRoot, "stubs", "clamav", "clamscan")}' \"$@\"\n");
+        File.SetUnixFileMode(clamscan, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        using var env = new TestEnv(dir);
+        using var engine = new PersonalAvEngine(startDispatcher: false);
+        var path = env.WriteFile("sample.bin", Marker);
+
+        var decision = await Task.Run(() => engine.ScanFile(path)).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(Verdict.Malicious, decision.Local.Verdict);
+        Directory.Delete(dir, recursive: true);
+    }
+
     [Theory]
     [InlineData(true, true, Verdict.Trusted, "allow")]
     [InlineData(false, true, Verdict.Malicious, "quarantine")]

@@ -81,8 +81,12 @@ public sealed class VpnManager
     {
         // Only a different server triggers a disconnect first. Connecting to the active server
         // again reruns the start and restarts the session counters.
+        // A failed stop ends the connect, so the old tunnel stays tracked and can still be stopped.
         if (_active != null && _active.Id != server.Id)
-            await DisconnectAsync();
+        {
+            var (stopped, stopError) = await DisconnectAsync();
+            if (!stopped) return (false, stopError);
+        }
 
         switch (server.Kind)
         {

@@ -28,6 +28,11 @@ public sealed class BehaviorMonitor
         // Each process and IP pair has its own key. An IP counts as active when its latest
         // timestamp is within the last 60 seconds, so 11 such IPs trigger.
         Record($"egress:{processId}:{remoteIp}", now);
+        // Egress timestamps and keys that left the 60-second window are dropped, so memory stays
+        // bounded and only addresses in the window are counted and reported.
+        foreach (var stale in _counters.Keys.Where(k => k.StartsWith("egress:", StringComparison.Ordinal)
+                     && CountInWindow(k, 60.0, now) == 0).ToList())
+            _counters.Remove(stale);
         var prefix = $"egress:{processId}:";
         var uniqueIps = _counters.Keys
             .Where(k => k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))

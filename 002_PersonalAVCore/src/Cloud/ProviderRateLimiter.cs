@@ -61,12 +61,13 @@ public sealed class ProviderRateLimiter
 
     public double SecondsUntilAvailable(double now, bool isHashLookup = false, bool isFileDownload = false, bool isFileUpload = false)
     {
-        if (now < PausedUntil) return PausedUntil - now;
-        return Windows(isHashLookup, isFileDownload, isFileUpload)
+        // The longer of an active retry-after pause and the fullest window's wait.
+        var pause = now < PausedUntil ? PausedUntil - now : 0;
+        return Math.Max(pause, Windows(isHashLookup, isFileDownload, isFileUpload)
             .Where(w => w != null)
             .Select(w => w!.SecondsUntilAvailable(now))
             .DefaultIfEmpty(0)
-            .Max();
+            .Max());
     }
 
     private IEnumerable<LimitWindow?> Windows(bool isHashLookup, bool isFileDownload, bool isFileUpload)

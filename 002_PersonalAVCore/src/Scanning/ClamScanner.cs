@@ -40,7 +40,9 @@ public sealed class ClamScanner
 
         using var proc = Process.Start(psi)!;
         // Stdout and stderr are joined so the message also carries clamscan's diagnostics.
-        var output = proc.StandardOutput.ReadToEnd() + proc.StandardError.ReadToEnd();
+        // Stderr is read alongside stdout, so a full stderr pipe can't stall clamscan.
+        var stderr = proc.StandardError.ReadToEndAsync();
+        var output = proc.StandardOutput.ReadToEnd() + stderr.GetAwaiter().GetResult();
         proc.WaitForExit();
 
         // clamscan exits with 0 for no virus, 1 for a virus found, and anything else for an error.
