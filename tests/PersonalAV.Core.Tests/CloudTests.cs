@@ -145,14 +145,9 @@ public sealed class CloudTests
             new Dictionary<string, string?> { ["urlhaus"] = "k" }, new HttpClient(new CancelOnSend(cts))), startBackgroundWorker: false);
         dispatcher.Submit(new CloudCheckRequest(IndicatorType.Url, MalwareUrl));
         dispatcher.Submit(new CloudCheckRequest(IndicatorType.Url, "http://unknown.test/"));
-        var cut = new List<CloudCheckResult>();
-        dispatcher.CheckCompleted += cut.Add;
 
         // The first call is cancelled in flight, the second while it waits.
-        await dispatcher.DrainOnceAsync(cts.Token);
-        dispatcher.CheckCompleted -= cut.Add;
-
-        Assert.DoesNotContain(cut, r => r.ProviderId == "urlhaus");
+        Assert.Empty(await DrainAsync(dispatcher, "urlhaus", cts.Token));
         Assert.Equal([Verdict.Malicious, Verdict.Unknown],
             (await DrainAsync(dispatcher, "urlhaus")).Select(r => r.Verdict).Order());
     }
@@ -228,11 +223,12 @@ public sealed class CloudTests
     }
 
     /// <summary>One pass of the dispatcher; the results it raised, or those of one provider.</summary>
-    private static async Task<List<CloudCheckResult>> DrainAsync(CloudDispatcher dispatcher, string? providerId = null)
+    private static async Task<List<CloudCheckResult>> DrainAsync(
+        CloudDispatcher dispatcher, string? providerId = null, CancellationToken cancellationToken = default)
     {
         var results = new List<CloudCheckResult>();
         dispatcher.CheckCompleted += results.Add;
-        await dispatcher.DrainOnceAsync();
+        await dispatcher.DrainOnceAsync(cancellationToken);
         dispatcher.CheckCompleted -= results.Add;
         return results.Where(r => providerId is null || r.ProviderId == providerId).ToList();
     }
