@@ -94,8 +94,8 @@ public sealed class BehaviorMonitorService : IDisposable
             var cert = X509Certificate.CreateFromSignedFile(path);
             // Signed means a certificate whose chain validates to a trusted root, so a self-signed,
             // expired or otherwise invalid certificate counts as unsigned.
-            using var cert2 = new X509Certificate2(cert);
-            return !string.IsNullOrWhiteSpace(cert?.Subject) && cert2.Verify();
+            using var signer = new X509Certificate2(cert);
+            return !string.IsNullOrWhiteSpace(cert?.Subject) && signer.Verify();
         }
         catch { return false; }
     }

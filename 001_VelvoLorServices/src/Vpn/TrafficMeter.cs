@@ -73,8 +73,8 @@ internal sealed class TrafficMeter
                 if (!_match(nic)) continue;
                 // IPInterfaceStatistics.BytesReceived is cumulative since
                 // the OS booted the interface. No P/Invoke needed.
-                var ipv4 = nic.GetIPStatistics();
-                return (ipv4.BytesReceived, ipv4.BytesSent, true);
+                var stats = nic.GetIPStatistics();
+                return (stats.BytesReceived, stats.BytesSent, true);
             }
         }
         catch

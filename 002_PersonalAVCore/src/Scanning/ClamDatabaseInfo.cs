@@ -90,8 +90,8 @@ public static class ClamDatabaseInfo
 
         // Stderr becomes the message whenever it has text. Stdout is used only when stderr is
         // blank.
-        var combined = string.IsNullOrWhiteSpace(err) ? output.Trim() : err.Trim();
-        return (false, string.IsNullOrWhiteSpace(combined) ? "Update failed." : combined);
+        var detail = string.IsNullOrWhiteSpace(err) ? output.Trim() : err.Trim();
+        return (false, string.IsNullOrWhiteSpace(detail) ? "Update failed." : detail);
     }
 
     /// <summary>

@@ -88,12 +88,12 @@ public sealed class ClamScanner
                 continue;
             try
             {
-                foreach (var dir in Directory.EnumerateFiles(root, "clamscan.exe", SearchOption.AllDirectories))
+                foreach (var exe in Directory.EnumerateFiles(root, "clamscan.exe", SearchOption.AllDirectories))
                 {
                     // Returns the first clamscan.exe whose full path contains "ClamAV". An access
                     // error ends the walk of that root.
-                    if (dir.Contains("ClamAV", StringComparison.OrdinalIgnoreCase))
-                        return dir;
+                    if (exe.Contains("ClamAV", StringComparison.OrdinalIgnoreCase))
+                        return exe;
                 }
             }
             catch
