@@ -48,7 +48,7 @@ public sealed class AppSettings
                 return testDir;
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "IronShield");
+                AppBranding.AppDataFolder);
         }
     }
 
@@ -87,10 +87,10 @@ public sealed class AppSettings
 
             var newDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "IronShield");
+                AppBranding.AppDataFolder);
             var oldDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "VelvoLor");
+                AppBranding.LegacyAppDataFolder);
 
             // An existing settings.json in the new folder means migration already happened or is
             // not needed.

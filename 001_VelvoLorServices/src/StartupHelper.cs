@@ -20,8 +20,8 @@ public static class StartupHelper
         // remain.
         key.DeleteValue("VelvoLor", throwOnMissingValue: false);
         if (enabled)
-            key.SetValue("IronShield", $"\"{exe}\" --minimized");
+            key.SetValue(AppBranding.StartupValueName, $"\"{exe}\" --minimized");
         else
-            key.DeleteValue("IronShield", throwOnMissingValue: false);
+            key.DeleteValue(AppBranding.StartupValueName, throwOnMissingValue: false);
     }
 }

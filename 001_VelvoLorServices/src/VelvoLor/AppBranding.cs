@@ -29,13 +29,12 @@ public static class AppBranding
 
     /// <summary>Message-box titles and window chrome.</summary>
     public const string ErrorTitle = "IronShield — Error";
-    /// <summary>
-    /// The constants below are names already stored on the machine: the data folder, the Run
-    /// registry value and the single-instance mutex. Changing them leaves existing data, autostart
-    /// entries and running instances under the old names. LegacyAppDataFolder has to keep its value
-    /// for the one-time migration to locate older data.
-    /// </summary>
     public const string FatalTitle = "IronShield — Fatal Error";
+
+    // The constants below are names already stored on the machine: the data folder, the Run
+    // registry value and the single-instance mutex. Changing them leaves existing data, autostart
+    // entries and running instances under the old names. LegacyAppDataFolder has to keep its value
+    // for the one-time migration to locate older data.
 
     /// <summary>Legacy LocalAppData folder of older builds — used for one-time migration on upgrade.</summary>
     public const string LegacyAppDataFolder = "VelvoLor";
