@@ -11,7 +11,7 @@ public static class CloudProviderFactory
         // Without a caller's client, one client with a 30-second timeout is created and shared by
         // all nine providers.
         http ??= new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        // The dictionary keys double as API-key names. A missing key gives null, which the shown
+        // The dictionary keys double as API-key names. A missing key gives null, which the
         // providers turn into a Skipped result.
         return new Dictionary<string, ICloudProvider>
         {

@@ -37,11 +37,10 @@ public static class ClamDatabaseInfo
         // Age is taken from the newest file's local write time, so one fresh daily file makes the
         // whole set look current.
         var newest = files.Max(f => File.GetLastWriteTime(f));
-        var count = files.Count;
         return new ClamDatabaseStatus(
             Found: true,
             LastUpdated: newest,
-            Summary: $"Definitions updated {newest:g} ({count} files)");
+            Summary: $"Definitions updated {newest:g} ({files.Count} files)");
     }
 
     public static string? ResolveFreshclamPath()
